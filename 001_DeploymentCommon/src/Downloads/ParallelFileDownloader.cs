@@ -1,0 +1,11 @@
+using DeploymentCommon;
+
+namespace DeploymentCommon.Downloads
+{
+    internal class ParallelFileDownloader
+    {
+        public ParallelFileDownloader()
+        {
+        }
+    }
+}
