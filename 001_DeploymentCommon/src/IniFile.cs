@@ -5,7 +5,7 @@ namespace DeploymentCommon
 {
     public class IniFile
     {
-        [DllImport("kernel32.dll", CharSet = CharSet.Auto)]
+        [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
         static extern uint GetPrivateProfileString(string lpSectionName, string lpKeyName, string lpDefault, char[] lpReturnedString, uint nSize, string lpFileName);
 
         [DllImport("kernel32.dll")]

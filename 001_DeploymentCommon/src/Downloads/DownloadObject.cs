@@ -194,9 +194,6 @@ namespace DeploymentCommon.Downloads
                     FileInfo fi = new FileInfo(this.LocalChunkPath);
                     if (fi.Length == expectedFileLength)
                     {
-                        // This part file exists, is the expected length, and has the expected MD5
-                        this.BytesDownloaded = expectedFileLength;
-
                         string localFileMd5 = FileHelper.GetMd5Hash(this.LocalChunkPath);
                         if (!string.IsNullOrEmpty(this.PartMd5) && !localFileMd5.Equals(this.PartMd5, StringComparison.InvariantCultureIgnoreCase))
                         {
@@ -207,13 +204,15 @@ namespace DeploymentCommon.Downloads
                         }
                         else
                         {
+                            // This part file exists, is the expected length, and has the expected MD5
+                            this.BytesDownloaded = expectedFileLength;
+
                             // We have a valid cached copy of this part file, so just return!
                             Logger.LogLine(string.Format("Found a valid cached copy of chunk {0}, skipping download.  MD5 was {1}", this.PartNumber, this.PartMd5));
                             return;
                         }
                     }
-
-                    if (fi.Length > expectedFileLength)
+                    else if (fi.Length > expectedFileLength)
                     {
                         // More data was downloaded than possible.  Wipe out the file and start over again!
                         File.Delete(this.LocalChunkPath);
