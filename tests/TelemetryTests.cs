@@ -12,39 +12,37 @@ namespace Tests
     public class TelemetryTests
     {
         /// <summary>
-        /// The event the events server received with this value, waiting for it up to 10 seconds.
+        /// The event the events server has received with this value, or null.
         /// </summary>
         private static Hashtable ReceivedEvent(string value)
         {
-            for (int i = 0; i < 100; i++, Thread.Sleep(100))
-            {
-                if (File.Exists(TestCdn.Server.EventsFilePath))
-                {
-                    var received = File.ReadAllLines(TestCdn.Server.EventsFilePath)
-                        .SelectMany(line => ((ArrayList)JSON.JsonDecode(line)).Cast<Hashtable>())
-                        .FirstOrDefault(e => value.Equals(e["value"]));
-                    if (received != null)
-                    {
-                        return received;
-                    }
-                }
-            }
-            return null;
+            return File.ReadAllLines(TestCdn.Server.EventsFilePath)
+                .SelectMany(line => ((ArrayList)JSON.JsonDecode(line)).Cast<Hashtable>())
+                .FirstOrDefault(e => value.Equals(e["value"]));
         }
 
         [Fact]
         public void PersistentEventsReachTheEventsServer()
         {
             LoggerTests.ReadLog();
-            string syncValue = Guid.NewGuid().ToString(), asyncValue = Guid.NewGuid().ToString();
+            string syncValue = Guid.NewGuid().ToString(), lineValue = Guid.NewGuid().ToString(), asyncValue = Guid.NewGuid().ToString();
 
+            // Synchronous posts have arrived when the call returns.
             Logger.LogPersistentEvents(new[] { "Install" }, new[] { syncValue }, false);
-            Logger.LogPersistentEvents(new[] { "Download" }, new[] { asyncValue }, true);
+            Logger.LogLineAndPersistentEvent("Launcher", lineValue, false);
 
             var received = ReceivedEvent(syncValue);
             Assert.Equal(Utils.LogIdentifier, received["log_id"]);
             Assert.Equal("DeploymentCommonTests", received["application"]);
             Assert.Equal("Install", received["name"]);
+            Assert.Equal("Launcher", ReceivedEvent(lineValue)["name"]);
+            Assert.Contains(lineValue, LoggerTests.ReadLog());
+
+            Logger.LogPersistentEvents(new[] { "Download" }, new[] { asyncValue }, true);
+            for (int i = 0; i < 100 && ReceivedEvent(asyncValue) == null; i++)
+            {
+                Thread.Sleep(100);
+            }
             Assert.Equal("Download", ReceivedEvent(asyncValue)["name"]);
         }
 

@@ -110,8 +110,7 @@ namespace DeploymentCommon
             // If event is not empty
             if (!String.IsNullOrEmpty(category))
             {
-                // This overload always posts asynchronously.
-                LogPersistentEvent(category, logMessage);
+                LogPersistentEvents(new string[] {category}, new string[] {logMessage}, async);
             }
         }
 
