@@ -24,18 +24,20 @@ namespace Tests
         [Fact]
         public void PersistentEventsReachTheEventsServer()
         {
+            // The log is started and the events server is up before anything is posted.
             LoggerTests.ReadLog();
+            Assert.NotNull(TestCdn.Server);
             string syncValue = Guid.NewGuid().ToString(), lineValue = Guid.NewGuid().ToString(), asyncValue = Guid.NewGuid().ToString();
 
             // Synchronous posts have arrived when the call returns.
-            Logger.LogPersistentEvents(new[] { "Install" }, new[] { syncValue }, false);
             Logger.LogLineAndPersistentEvent("Launcher", lineValue, false);
+            Assert.Equal("Launcher", ReceivedEvent(lineValue)["name"]);
+            Logger.LogPersistentEvents(new[] { "Install" }, new[] { syncValue }, false);
 
             var received = ReceivedEvent(syncValue);
             Assert.Equal(Utils.LogIdentifier, received["log_id"]);
             Assert.Equal("DeploymentCommonTests", received["application"]);
             Assert.Equal("Install", received["name"]);
-            Assert.Equal("Launcher", ReceivedEvent(lineValue)["name"]);
             Assert.Contains(lineValue, LoggerTests.ReadLog());
 
             Logger.LogPersistentEvents(new[] { "Download" }, new[] { asyncValue }, true);
