@@ -32,23 +32,12 @@ namespace CdnServer
             mListener.Start();
             new Thread(() =>
             {
-                while (mListener.IsListening)
+                while (true)
                 {
-                    try
-                    {
-                        var context = mListener.GetContext();
-                        ThreadPool.QueueUserWorkItem(state => Serve(context));
-                    }
-                    catch (HttpListenerException)
-                    {
-                    }
+                    var context = mListener.GetContext();
+                    ThreadPool.QueueUserWorkItem(state => Serve(context));
                 }
             }) { IsBackground = true }.Start();
-        }
-
-        public void Stop()
-        {
-            mListener.Close();
         }
 
         private void Serve(HttpListenerContext context)
