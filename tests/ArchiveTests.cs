@@ -71,5 +71,21 @@ namespace Tests
             Assert.True(complete.WaitOne(10000));
             Assert.Equal("installer bytes", File.ReadAllText(Path.Combine(output, "setup.exe")));
         }
+
+        [Fact]
+        public void DecompressFilesLzmaAsyncLogsACorruptArchive()
+        {
+            string archive = Path.GetTempFileName();
+            File.WriteAllText(archive, "not an archive");
+            LoggerTests.ReadLog(); // starts the log file before the thread writes to it
+
+            FileHelper.DecompressFilesLzmaAsync(archive, Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()), args => { });
+
+            for (int i = 0; i < 100 && !LoggerTests.ReadLog().Contains(archive); i++)
+            {
+                Thread.Sleep(100);
+            }
+            Assert.Contains(archive, LoggerTests.ReadLog());
+        }
     }
 }

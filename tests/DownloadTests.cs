@@ -141,6 +141,39 @@ namespace Tests
             Assert.DoesNotContain(downloader.AllThreads, thread => thread.IsAlive);
         }
 
+        private static ThreadedFileDownloader OnePart(string name, byte[] contents)
+        {
+            string md5File = Path.GetTempFileName();
+            File.WriteAllText(md5File, "0:" + Md5(contents));
+            return new ThreadedFileDownloader(TestCdn.Publish(name, contents), Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()), Md5(contents), md5File);
+        }
+
+        [Fact]
+        public void ThreadedDownloadKeepsAWholeLocalFile()
+        {
+            var contents = TestCdn.RandomBytes(100000);
+            var downloader = OnePart("kept.bin", contents);
+            File.WriteAllBytes(downloader.LocalFilePath, contents);
+
+            downloader.DoFileDownload(null);
+
+            Assert.Equal(0, downloader.TotalDownloaded);
+            Assert.Equal(contents, File.ReadAllBytes(downloader.LocalFilePath));
+        }
+
+        [Fact]
+        public void ThreadedDownloadStartsAResumedPartOverWhenItsMd5Fails()
+        {
+            var contents = TestCdn.RandomBytes(100000);
+            var downloader = OnePart("resumed.bin", contents);
+            File.WriteAllBytes(downloader.LocalFilePath + ".part0", new byte[40000]);
+
+            downloader.DoFileDownload(null);
+
+            Assert.Equal(contents, File.ReadAllBytes(downloader.LocalFilePath));
+            Assert.Equal(contents.Length, downloader.TotalDownloaded);
+        }
+
         [Fact]
         public void PlainDownloadsReadTheCdn()
         {

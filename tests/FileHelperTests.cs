@@ -64,6 +64,7 @@ namespace Tests
 
             Assert.True(FileHelper.IsSameOrSubfolder(parent, parent.ToUpperInvariant()));
             Assert.True(FileHelper.IsSameOrSubfolder(parent, Path.Combine(parent, "a", "b")));
+            Assert.True(FileHelper.IsSameOrSubfolder(parent + Path.DirectorySeparatorChar, Path.Combine(parent, "a")));
         }
 
         [Fact]

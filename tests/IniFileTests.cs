@@ -27,6 +27,20 @@ namespace Tests
         }
 
         [Fact]
+        public void LongListsOfNamesAreReadWhole()
+        {
+            var ini = new IniFile(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".ini"));
+            for (int i = 0; i < 40; i++)
+            {
+                ini.SetString("Section number " + i, "Key number " + i, "1");
+                ini.SetString("Section number 0", "Key number " + i, "1");
+            }
+
+            Assert.Equal(40, ini.GetSections().Length);
+            Assert.Equal(40, ini.GetSectionKeys("Section number 0").Length);
+        }
+
+        [Fact]
         public void MissingOrUnrecognisedValuesFallBack()
         {
             var ini = new IniFile(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".ini"));

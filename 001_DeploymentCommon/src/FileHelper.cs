@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Runtime.Serialization;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -30,6 +31,12 @@ namespace DeploymentCommon
             public UnexpectedContentLengthException(String message)
                 :
                 base(message)
+            {
+            }
+
+            protected UnexpectedContentLengthException(SerializationInfo info, StreamingContext context)
+                :
+                base(info, context)
             {
             }
         }
@@ -64,6 +71,10 @@ namespace DeploymentCommon
                     }
                     throw;
                 }
+                finally
+                {
+                    md5.Clear();
+                }
             }
             else
             {
@@ -80,6 +91,7 @@ namespace DeploymentCommon
             {
                 fs.Write(exeData, 0, exeData.Length);
             }
+            File.Delete(Path.ChangeExtension(tempPath, ".tmp"));
             return tempPath;
         }
 
@@ -269,7 +281,14 @@ namespace DeploymentCommon
                 return;
             }
 
-            DecompressFilesLzma(thing.CompressedFilePath, thing.OutpostBaseDir, thing.UpdateProgress);
+            try
+            {
+                DecompressFilesLzma(thing.CompressedFilePath, thing.OutpostBaseDir, thing.UpdateProgress);
+            }
+            catch (Exception ex)
+            {
+                Logger.LogLine(string.Format("Encountered an error while decompressing the file \"{0}\" - {1}", thing.CompressedFilePath, ex.Message));
+            }
         }
 
         public static void DecompressFilesLzma(string compressedFilePath, string outputBaseDir)
@@ -359,13 +378,13 @@ namespace DeploymentCommon
                 return true;
             }
 
-            Uri parent = new Uri(parentPath);
+            Uri parent = new Uri(parentPath.TrimEnd('\\', '/') + Path.DirectorySeparatorChar);
 
 
             DirectoryInfo child = new DirectoryInfo(childPath).Parent;
             while (child != null)
             {
-                if (new Uri(child.FullName) == parent)
+                if (new Uri(child.FullName.TrimEnd('\\', '/') + Path.DirectorySeparatorChar) == parent)
                 {
                     return true;
                 }

@@ -31,6 +31,7 @@ namespace DeploymentCommon
         public string GetString(string sectionName, string keyName)
         {
             int nBufSizeChars = 512;
+            int nCutCount = (sectionName == null || keyName == null) ? 2 : 1;   // a cut list comes back as nSize - 2, a cut value as nSize - 1
             char[] lpReturnedValue;
             uint nReadCount;
 
@@ -45,10 +46,10 @@ namespace DeploymentCommon
                 }
 
                 nBufSizeChars *= 2;
-            } while (nReadCount == lpReturnedValue.Length - 1 &&            // odd, but nRet == nSize - 1 means buffer may be too small.
+            } while (nReadCount == lpReturnedValue.Length - nCutCount &&    // odd, but nRet == nSize - nCutCount means buffer may be too small.
                         nBufSizeChars <= c_bMaxKeyValueSize);
 
-            if (nReadCount == lpReturnedValue.Length - 1)                   // odd, but nRet == nSize - 1 means buffer might be too small.  our buffer won't grow any more.
+            if (nReadCount == lpReturnedValue.Length - nCutCount)           // odd, but nRet == nSize - nCutCount means buffer might be too small.  our buffer won't grow any more.
             {
                 throw (new OutOfMemoryException(string.Format("Ini value too large: [{0}], [{1}]", sectionName, keyName)));
             }

@@ -335,6 +335,13 @@ namespace DeploymentCommon.Downloads
                             else
                             {
                                 Logger.LogLine("Trying again");
+
+                                // Start the part over, as the bytes kept from a resumed download may be the corrupt ones
+                                File.Delete(this.LocalChunkPath);
+                                this.StartOffset -= existingFileSize;
+                                existingFileSize = 0;
+                                filePartExists = false;
+                                bytesDownloadedFromDownloadObject = 0;
                                 continue;
                             }
                         }

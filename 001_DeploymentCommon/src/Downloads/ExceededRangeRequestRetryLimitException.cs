@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.Serialization;
 
 namespace DeploymentCommon.Downloads
 {
@@ -10,6 +11,11 @@ namespace DeploymentCommon.Downloads
     {
         public ExceededRangeRequestRetryLimitException(string message)
             : base(message)
+        {
+        }
+
+        protected ExceededRangeRequestRetryLimitException(SerializationInfo info, StreamingContext context)
+            : base(info, context)
         {
         }
     }

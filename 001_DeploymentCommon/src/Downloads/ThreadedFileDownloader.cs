@@ -215,12 +215,12 @@ namespace DeploymentCommon.Downloads
         {
             mProgressUpdated = progressUpdated;
 
+            TotalFileSize = FileHelper.GetExpectedContentLength(RemoteFilePath);
+
             // if we have the entire file already, then return
             if (File.Exists(LocalFilePath))
             {
                 FileInfo fileInfo = new FileInfo(LocalFilePath);
-                // TotalFileSize is compared here before this method sets it below, so it holds
-                // whatever value it had before the call.
                 if (fileInfo.Length == TotalFileSize)
                 {
                     // A null ExpectedMd5 accepts any file of the right length without hashing it.
@@ -245,8 +245,6 @@ namespace DeploymentCommon.Downloads
 
             // keep track of the start time so we can compare it to the end time and log the total download time
             var downloadStartTime = DateTime.Now;
-
-            TotalFileSize = FileHelper.GetExpectedContentLength(RemoteFilePath);
 
             // define a range of bytes that we'll be taking (0 to 10485760), then (10485761 to 20971520)
             long fromBytes = 0;
@@ -308,6 +306,9 @@ namespace DeploymentCommon.Downloads
                     }
                 }
             }
+
+            foreach (var resetEvent in allResetEvents)
+                resetEvent.Close();
 
             // log whether there was an error while downloading
             if (Exception != null)
@@ -469,13 +470,10 @@ namespace DeploymentCommon.Downloads
             }
 
             var now = DateTime.Now;
-            // Uses the bytes reported since the last tick. On the first tick mLastUpdateTime is
-            // still default, so the elapsed time is huge and the rate is near 0.
-            DownloadSpeedInKbps = Interlocked.Read(ref mDownloadedBytesPerTick) * 1024.0f / ((now - mLastUpdateTime).TotalMilliseconds * 1000.0);
+            // Takes and resets the bytes reported since the last tick. On the first tick
+            // mLastUpdateTime is still default, so the elapsed time is huge and the rate is near 0.
+            DownloadSpeedInKbps = Interlocked.Exchange(ref mDownloadedBytesPerTick, 0) * 1024.0f / ((now - mLastUpdateTime).TotalMilliseconds * 1000.0);
             mLastUpdateTime = now;
-            // Resets the tick counter. Bytes added between the Read above and this Exchange are
-            // not counted.
-            Interlocked.Exchange(ref mDownloadedBytesPerTick, 0);
 
             TotalDownloaded = currentlyDownloaded;
 
