@@ -260,9 +260,9 @@ namespace DeploymentCommon.Downloads
                         Logger.LogLine("Sending request for chunk " + this.PartNumber);
                         using (HttpWebResponse wresp = (HttpWebResponse)wreq.GetResponse())
                         {
-                            string nvcRequestHeaders;
-                            string nvcResponseHeaders;
-                            Logger.LogRequestHeaders(string.Format("Starting chunk {0} from {1}", this.PartNumber, this.RemoteFilePath), wresp, out nvcRequestHeaders, out nvcResponseHeaders);
+                            string cfId;
+                            string requestId;
+                            Logger.LogRequestHeaders(string.Format("Starting chunk {0} from {1}", this.PartNumber, this.RemoteFilePath), wresp, out cfId, out requestId);
 
                             if (wresp.StatusCode != HttpStatusCode.PartialContent)
                             {

@@ -79,8 +79,8 @@ namespace DeploymentCommon.Downloads
                         Logger.LogLine("Sending web request...");
                         using (var response = (HttpWebResponse)request.GetResponse())
                         {
-                            string cfId, contentLength;
-                            Logger.LogRequestHeaders(null, response, out cfId, out contentLength);
+                            string cfId, requestId;
+                            Logger.LogRequestHeaders(null, response, out cfId, out requestId);
 
                             // A resume only succeeds on 206 Partial Content. Any other status
                             // means the server ignored the offset.
