@@ -248,7 +248,7 @@ namespace DeploymentCommon
             var t = new Thread(DoDecompressFilesLzma);
             t.SetApartmentState(ApartmentState.MTA);
             t.Name = "7Zip decompression";
-            t.Start(new LzmaAsyncArgs { CompressedFilePath = compressedFilePath, OutpostBaseDir = outputBaseDir, UpdateProgress = extractionProgressUpdate });
+            t.Start(new LzmaAsyncArgs { CompressedFilePath = compressedFilePath, OutputBaseDir = outputBaseDir, UpdateProgress = extractionProgressUpdate });
         }
 
         private class LzmaAsyncArgs
@@ -259,7 +259,7 @@ namespace DeploymentCommon
                 set;
             }
 
-            public string OutpostBaseDir
+            public string OutputBaseDir
             {
                 get;
                 set;
@@ -274,20 +274,20 @@ namespace DeploymentCommon
 
         private static void DoDecompressFilesLzma(object args)
         {
-            var thing = args as LzmaAsyncArgs;
+            var asyncArgs = args as LzmaAsyncArgs;
 
-            if (thing == null)
+            if (asyncArgs == null)
             {
                 return;
             }
 
             try
             {
-                DecompressFilesLzma(thing.CompressedFilePath, thing.OutpostBaseDir, thing.UpdateProgress);
+                DecompressFilesLzma(asyncArgs.CompressedFilePath, asyncArgs.OutputBaseDir, asyncArgs.UpdateProgress);
             }
             catch (Exception ex)
             {
-                Logger.LogLine(string.Format("Encountered an error while decompressing the file \"{0}\" - {1}", thing.CompressedFilePath, ex.Message));
+                Logger.LogLine(string.Format("Encountered an error while decompressing the file \"{0}\" - {1}", asyncArgs.CompressedFilePath, ex.Message));
             }
         }
 
