@@ -154,14 +154,14 @@ namespace DeploymentCommon
                 for (int i = 0; i < categories.Length; i++)
                 {
                     // The application value is null if SetApplicationName never ran.
-                    System.Collections.Hashtable slotArray = new System.Collections.Hashtable
+                    System.Collections.Hashtable eventEntry = new System.Collections.Hashtable
                     {
                         { "log_id", Utils.LogIdentifier },
                         { "application", sApplicationName },
                         { "name", categories[i] },
                         { "value", persistentMessages[i] }
                     };
-                    eventArray.Add(slotArray);
+                    eventArray.Add(eventEntry);
                 }
                 jsonData = JSON.JsonEncode(eventArray);
 
